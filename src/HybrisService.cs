@@ -14,10 +14,12 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.IO;
+using System.Runtime.Serialization;
 using Pmt.Common;
 using System.Configuration;
 using RestSharp;
 using RestSharp.Deserializers;
+using RestSharp.Serialization.Json;
 using HybrisConnect.Model;
 using Newtonsoft.Json;
 
