@@ -28,11 +28,9 @@ app.Use(async (context, next) =>
 {
     var request = context.Request;
     string token = request.Query["access_token"], user = request.Headers["ECATUSER"];
-    bool known;
-    lock (tokens) known = token != null && tokens.Contains(token);
     if (!request.Path.StartsWithSegments("/crmwebservices"))
         await next();
-    else if (!known)
+    else if (!KnownToken(token))
         await Error(401, "InvalidTokenError", "The access token is not valid.").ExecuteAsync(context);
     else if (user == null || !data.Users.TryGetValue(user, out var passPhrase) || passPhrase != request.Headers["PASSPHRASE"])
         await Results.Json(new { errors = new[] { new { message = "User '" + user + "' or its pass phrase was refused." } } },
@@ -93,6 +91,11 @@ IResult ListProjects(string name, string after, string before)
         .Where(p => p.Name.Contains(name, StringComparison.OrdinalIgnoreCase) && p.Date >= from && p.Date <= to)
         .Select(p => new XElement("project", new XElement("id", p.Id), new XElement("name", p.Name),
             new XElement("date", p.Date.ToString("yyyy-MM-dd"))))));
+}
+
+bool KnownToken(string token)
+{
+    lock (tokens) return token != null && tokens.Contains(token);
 }
 
 Quote FindQuote(string id, string uid) =>
