@@ -6,7 +6,8 @@
  * then requests a token, so an instance must exist before any call. The helpers send the user
  * headers, deserialize a success body into the requested type, and turn every failure into a
  * HybrisException with a code, an HTTP status and a message. An invalid-token 401 causes one token
- * refresh and one retry, allowed only while the static reset counter is still zero.
+ * refresh and one retry, allowed only while the static reset counter is zero; a retry that succeeds
+ * clears it again.
  */
 using System;
 using System.Net;
@@ -56,9 +57,9 @@ namespace HybrisConnect.Component
         /// </summary>
         private static string PASS_PHRASE;
         /// <summary>
-        /// Counts successful token resets. Only resetToken changes it, and only by incrementing.
-        /// After the first successful reset, later invalid-token 401s in this process are not
-        /// retried and surface as 503 errors.
+        /// Counts successful token resets. resetToken raises it, and a retry that succeeds with the
+        /// new token clears it, so a token that expires again later is reset again. While it is
+        /// above zero, invalid-token 401s are not retried and surface as 503 errors.
         /// </summary>
         private static int TokenRestCount = 0;
         /// <summary>
@@ -160,11 +161,9 @@ namespace HybrisConnect.Component
 
                     LogHelper.WriteDebugLog("Service URL :" + BaseAddress + servicePath);
 
-                        // .Result blocks until the response arrives. A failed send is thrown
-                        // wrapped in an AggregateException, which matches none of the specific
-                        // catches and ends in the final catch as a 400 "Error Connecting To
-                        // QuotePro."
-                        HttpResponseMessage response = client.GetAsync(servicePath).Result;
+                        // Awaited, so a timeout reaches the 408 catch below; a failed send ends
+                        // in the final catch as a 400 "Error Connecting To QuotePro."
+                        HttpResponseMessage response = await client.GetAsync(servicePath);
 
 
                     // The body is read once and reused for logging, for the success result and for
@@ -183,9 +182,9 @@ namespace HybrisConnect.Component
                         {
                             errorList errObj = Utility.Deserialize<errorList>(sResponse);
 
-                            // The retry is allowed only for the first invalid-token error in the
-                            // process. The counter is static and resetToken raises it, so a second
-                            // expired token in the same run falls through to the 503 below.
+                            // The retry is allowed only while the static counter is zero.
+                            // resetToken raises it and a successful retry clears it, so only an
+                            // invalid-token error after a failed retry falls through to the 503.
                             if (TokenRestCount == 0 && errObj.errors.type == "InvalidTokenError")
                             {
                              
@@ -207,18 +206,19 @@ namespace HybrisConnect.Component
 
                                 // A single retry with the same client and headers; there is no
                                 // loop, so at most two requests are sent per call.
-                                response = client.GetAsync(servicePath).Result;
+                                response = await client.GetAsync(servicePath);
                                 LogHelper.WriteDebugLog("Response Status:" + response.StatusCode + ",Service Response:" + sResponse.ToString().Replace("{", "").Replace("}", ""));
 
                                 if (response.IsSuccessStatusCode)
                                 {
+                                    TokenRestCount = 0;
                                     return Utility.Deserialize<T>(await response.Content.ReadAsStringAsync());
                                 }
 
                                 var errorresponse = await response.Content.ReadAsStringAsync();
 
                                 errObj =
-                                    Utility.Deserialize<errorList>(sResponse);
+                                    Utility.Deserialize<errorList>(errorresponse);
 
                                 LogHelper.WriteDebugLog("Service Status:" + response.StatusCode + ",Reason Phrase:" + response.ReasonPhrase + ",Content:" + errorresponse.ToString().Replace("{", "").Replace("}", "") + "  Url:" + response.RequestMessage.RequestUri.AbsoluteUri);
                                 // The retry with the new token also failed, so the error is
@@ -232,9 +232,9 @@ namespace HybrisConnect.Component
                                 };
                             }
 
-                            // Any other 401, whether a different error type or a token that was
-                            // already reset once, is reported as 503 ServiceUnavailable with the
-                            // parsed message and type.
+                            // Any other 401, whether a different error type or a token whose last
+                            // reset was not followed by a successful retry, is reported as 503
+                            // ServiceUnavailable with the parsed message and type.
                             LogHelper.WriteDebugLog("Service Status:" + response.StatusCode + ",Reason Phrase:" + response.ReasonPhrase + "  ,Content:" + response.Content.ToString().Replace("{", "").Replace("}", "") + "  Url:" + response.RequestMessage.RequestUri.AbsoluteUri);
                             throw new HybrisException
                             {
@@ -333,7 +333,7 @@ namespace HybrisConnect.Component
             }
             catch (Exception ex)
             {
-                // Anything else, including a wrapped send failure, becomes 400 with the exception
+                // Anything else, including a failed send, becomes 400 with the exception
                 // message after a fixed connection prefix.
                 LogHelper.WriteDebugLog(ex.Message + "-" + ex.InnerException);
                 throw new HybrisException
@@ -348,9 +348,8 @@ namespace HybrisConnect.Component
         }
         /// <summary>
         /// Follows the same flow as ServiceCall, but POSTs postBody as UTF-8 application/xml. There
-        /// are three differences: the client has no time limit, the retry reads its own response
-        /// body, and the final 400 takes its message and type from a parsed error list instead of
-        /// the raw body.
+        /// are two differences: the client has no time limit, and the final 400 takes its message
+        /// and type from a parsed error list instead of the raw body.
         /// </summary>
         internal async Task<T> ServicePost<T>(T EntityObj, string servicePath,string postBody)
         {
@@ -384,7 +383,7 @@ namespace HybrisConnect.Component
                         LogHelper.WriteDebugLog("Service URL :" +BaseAddress + servicePath);
                         LogHelper.WriteDebugLog("POST Body (content) :" + postBody);
                         // Logs the URL and the full XML body before sending. The call blocks on
-                        // .Result just as in the GET helper.
+                        // .Result.
                         HttpResponseMessage response = client.PostAsync(servicePath, new StringContent(postBody, System.Text.Encoding.UTF8, "application/xml")).Result;
                         var sResponse = await response.Content.ReadAsStringAsync();
                         LogHelper.WriteDebugLog("Response Status :" + response.StatusCode+ "POST Response (content) :" + sResponse.Replace("{", "").Replace("}", ""));
@@ -402,8 +401,7 @@ namespace HybrisConnect.Component
                                 errorList errObj = Utility.Deserialize<errorList>(sResponse);
 
                                 // Same single-retry rule as the GET helper: only an
-                                // InvalidTokenError, and only while no reset has yet succeeded in
-                                // this process.
+                                // InvalidTokenError, and only while the reset counter is zero.
                                 if (TokenRestCount == 0 && errObj.errors.type == "InvalidTokenError")
                                 {
                                     var invalidToken = Token.HybrisToken;
@@ -425,6 +423,7 @@ namespace HybrisConnect.Component
 
                                     if (response.IsSuccessStatusCode)
                                     {
+                                        TokenRestCount = 0;
                                         return Utility.Deserialize<T>(errorresponse);
                                     }
                                     errObj =
@@ -802,8 +801,8 @@ namespace HybrisConnect.Component
                 {
                     ObjToken = deserial.Deserialize<Rootobject>(response);
                     Token.HybrisToken = ObjToken.access_token;
-                    // From here on, the helpers stop retrying invalid-token 401s for the rest of
-                    // the process.
+                    // The helpers stop retrying invalid-token 401s until a retry with this token
+                    // succeeds.
                     TokenRestCount++;
 
 

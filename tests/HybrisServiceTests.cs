@@ -124,14 +124,15 @@ namespace HybrisConnect.Tests
         }
 
         [Fact]
-        public async Task A_stale_token_is_reset_and_retried_once_then_gives_503()
+        public async Task A_stale_token_is_reset_and_retried_each_time_it_expires()
         {
             var service = Service();
             Token.HybrisToken = "stale-token";
             Assert.Equal(2, (await service.GetQuotes("P100")).quote.Count);
             Assert.NotEqual("stale-token", Token.HybrisToken);
             Token.HybrisToken = "stale-again";
-            Assert.Equal(503, (await Assert.ThrowsAsync<HybrisException>(() => service.GetQuotes("P100"))).ErrorCode);
+            Assert.Equal(2, (await service.GetQuotes("P100")).quote.Count);
+            Assert.NotEqual("stale-again", Token.HybrisToken);
         }
     }
 }
