@@ -61,7 +61,7 @@ namespace HybrisConnect.Component
         /// new token clears it, so a token that expires again later is reset again. While it is
         /// above zero, invalid-token 401s are not retried and surface as 503 errors.
         /// </summary>
-        private static int TokenRestCount = 0;
+        private static int TokenResetCount = 0;
         /// <summary>
         /// User-facing text placed in front of the server's own messages whenever a call comes back
         /// 403.
@@ -185,7 +185,7 @@ namespace HybrisConnect.Component
                             // The retry is allowed only while the static counter is zero.
                             // resetToken raises it and a successful retry clears it, so only an
                             // invalid-token error after a failed retry falls through to the 503.
-                            if (TokenRestCount == 0 && errObj.errors.type == "InvalidTokenError")
+                            if (TokenResetCount == 0 && errObj.errors.type == "InvalidTokenError")
                             {
                              
                                 // The old token is kept so its text can be found in the path.
@@ -211,7 +211,7 @@ namespace HybrisConnect.Component
 
                                 if (response.IsSuccessStatusCode)
                                 {
-                                    TokenRestCount = 0;
+                                    TokenResetCount = 0;
                                     return Utility.Deserialize<T>(await response.Content.ReadAsStringAsync());
                                 }
 
@@ -402,7 +402,7 @@ namespace HybrisConnect.Component
 
                                 // Same single-retry rule as the GET helper: only an
                                 // InvalidTokenError, and only while the reset counter is zero.
-                                if (TokenRestCount == 0 && errObj.errors.type == "InvalidTokenError")
+                                if (TokenResetCount == 0 && errObj.errors.type == "InvalidTokenError")
                                 {
                                     var invalidToken = Token.HybrisToken;
 
@@ -423,7 +423,7 @@ namespace HybrisConnect.Component
 
                                     if (response.IsSuccessStatusCode)
                                     {
-                                        TokenRestCount = 0;
+                                        TokenResetCount = 0;
                                         return Utility.Deserialize<T>(errorresponse);
                                     }
                                     errObj =
@@ -803,7 +803,7 @@ namespace HybrisConnect.Component
                     Token.HybrisToken = ObjToken.access_token;
                     // The helpers stop retrying invalid-token 401s until a retry with this token
                     // succeeds.
-                    TokenRestCount++;
+                    TokenResetCount++;
 
 
                 }
