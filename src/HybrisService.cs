@@ -169,7 +169,7 @@ namespace HybrisConnect.Component
                     // The body is read once and reused for logging, for the success result and for
                     // the error details below.
                     var sResponse = await response.Content.ReadAsStringAsync();
-                    LogHelper.WriteDebugLog("Response Status:" + response.StatusCode + ",Service Response:" + sResponse.ToString().Replace("{", "").Replace("}", ""));
+                    LogHelper.WriteDebugLog("Response Status:" + response.StatusCode + ",Service Response:" + sResponse.Replace("{", "").Replace("}", ""));
                     if (response.IsSuccessStatusCode)
                     {
                         return Utility.Deserialize<T>(sResponse);
@@ -207,7 +207,7 @@ namespace HybrisConnect.Component
                                 // A single retry with the same client and headers; there is no
                                 // loop, so at most two requests are sent per call.
                                 response = await client.GetAsync(servicePath);
-                                LogHelper.WriteDebugLog("Response Status:" + response.StatusCode + ",Service Response:" + sResponse.ToString().Replace("{", "").Replace("}", ""));
+                                LogHelper.WriteDebugLog("Response Status:" + response.StatusCode + ",Service Response:" + sResponse.Replace("{", "").Replace("}", ""));
 
                                 if (response.IsSuccessStatusCode)
                                 {
@@ -220,7 +220,7 @@ namespace HybrisConnect.Component
                                 errObj =
                                     Utility.Deserialize<errorList>(errorresponse);
 
-                                LogHelper.WriteDebugLog("Service Status:" + response.StatusCode + ",Reason Phrase:" + response.ReasonPhrase + ",Content:" + errorresponse.ToString().Replace("{", "").Replace("}", "") + "  Url:" + response.RequestMessage.RequestUri.AbsoluteUri);
+                                LogHelper.WriteDebugLog("Service Status:" + response.StatusCode + ",Reason Phrase:" + response.ReasonPhrase + ",Content:" + errorresponse.Replace("{", "").Replace("}", "") + "  Url:" + response.RequestMessage.RequestUri.AbsoluteUri);
                                 // The retry with the new token also failed, so the error is
                                 // reported as 401 with the server's error type.
                                 throw new HybrisException
@@ -285,7 +285,7 @@ namespace HybrisConnect.Component
                         throw new HybrisException
                         {
                             ErrorCode = 400,
-                            ErrorDescription = response.ReasonPhrase + "Detail:" + sResponse.ToString().Replace("{", "").Replace("}", ""),
+                            ErrorDescription = response.ReasonPhrase + "Detail:" + sResponse.Replace("{", "").Replace("}", ""),
                             HttpStatus = HttpStatusCode.BadRequest,
                             ErrorType = ""
                         };
@@ -664,7 +664,6 @@ namespace HybrisConnect.Component
             // Relies on BaseAddress ending with a slash, since the token path is appended by plain
             // concatenation.
             string BaseUrl = BaseAddress + @"authorizationserver/oauth/token";
-            var ObjToken = new Rootobject();
             if (String.IsNullOrEmpty(Token.HybrisToken))
             {
                 JsonDeserializer deserial = new JsonDeserializer();
@@ -686,20 +685,19 @@ namespace HybrisConnect.Component
                     LogHelper.WriteDebugLog("Token Request Paramaters:" + "grant_type=client_credentials&client_id=" + Client_Id);
                     IRestResponse response = client.Execute(request);
 
-                    LogHelper.WriteDebugLog("Response Status:" + response.ResponseStatus +",Service Response :"+ response.Content.ToString().Replace("{","").Replace("}",""));
+                    LogHelper.WriteDebugLog("Response Status:" + response.ResponseStatus +",Service Response :"+ response.Content.Replace("{","").Replace("}",""));
                     // Only 200 counts as success. Any other status, including other 2xx codes,
                     // ends in the 401 branch below unless it is 500 or 503.
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
-                        ObjToken = deserial.Deserialize<Rootobject>(response);
                         // Stores the token in the static Token.HybrisToken, where every public
                         // method reads it when building its path.
-                        Token.HybrisToken = ObjToken.access_token;
+                        Token.HybrisToken = deserial.Deserialize<Rootobject>(response).access_token;
                     }
                     else if (response.StatusCode == HttpStatusCode.InternalServerError
                             || response.StatusCode == HttpStatusCode.ServiceUnavailable)
                     {
-                        LogHelper.WriteDebugLog("Service Status:" + response.StatusCode + "  ,Reason Phrase:" + response.ErrorMessage + " ,Content:" + response.Content.ToString().Replace("{", "").Replace("}", "") + ",Token  Url:" + BaseUrl);
+                        LogHelper.WriteDebugLog("Service Status:" + response.StatusCode + "  ,Reason Phrase:" + response.ErrorMessage + " ,Content:" + response.Content.Replace("{", "").Replace("}", "") + ",Token  Url:" + BaseUrl);
                         throw new HybrisException
                         {
                             ErrorCode = 500,
@@ -717,17 +715,17 @@ namespace HybrisConnect.Component
                         if (response.ErrorException != null && response.ErrorException.InnerException != null)
                         { msg = "Method Name : getToken(), " + Convert.ToString(response.ErrorException.InnerException); }
                         else
-                        { msg = "Method Name : getToken(), " + Convert.ToString(response.ErrorMessage); }
+                        { msg = "Method Name : getToken(), " + response.ErrorMessage; }
 
-                        LogHelper.WriteDebugLog("Service Status:" + response.StatusCode + " ,Error Message" + Convert.ToString(response.ErrorMessage) + " ,Content:" + msg + ",Token  Url:" + BaseUrl);
+                        LogHelper.WriteDebugLog("Service Status:" + response.StatusCode + " ,Error Message" + response.ErrorMessage + " ,Content:" + msg + ",Token  Url:" + BaseUrl);
                         // RestSharp's error message serves as both the detail and the error type;
                         // it may be empty when the server simply answered with an error status.
                         throw new HybrisException
                         {
                             ErrorCode = 401,
-                            ErrorDescription = "Error Generating Valid Token For QuotePro Service Call." + Convert.ToString(response.ErrorMessage),
+                            ErrorDescription = "Error Generating Valid Token For QuotePro Service Call." + response.ErrorMessage,
                             HttpStatus = HttpStatusCode.Unauthorized,
-                            ErrorType = Convert.ToString(response.ErrorMessage)
+                            ErrorType = response.ErrorMessage
                         };
                     }
                 }
@@ -776,7 +774,6 @@ namespace HybrisConnect.Component
         public void resetToken()
         {
             string BaseUrl = BaseAddress + @"authorizationserver/oauth/token";
-            var ObjToken = new Rootobject();
 
 
             JsonDeserializer deserial = new JsonDeserializer();
@@ -794,13 +791,12 @@ namespace HybrisConnect.Component
                 LogHelper.WriteDebugLog("Token Request Paramaters:" + "grant_type=client_credentials&client_id=" + Client_Id);
                 IRestResponse response = client.Execute(request);
 
-                LogHelper.WriteDebugLog("Response Status:" + response.ResponseStatus + ",Service Response:" + response.Content.ToString().Replace("{", "").Replace("}", ""));
+                LogHelper.WriteDebugLog("Response Status:" + response.ResponseStatus + ",Service Response:" + response.Content.Replace("{", "").Replace("}", ""));
                 // Only a 200 stores the new token and raises the counter. Any failure leaves both
                 // unchanged and throws.
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
-                    ObjToken = deserial.Deserialize<Rootobject>(response);
-                    Token.HybrisToken = ObjToken.access_token;
+                    Token.HybrisToken = deserial.Deserialize<Rootobject>(response).access_token;
                     // The helpers stop retrying invalid-token 401s until a retry with this token
                     // succeeds.
                     TokenResetCount++;
@@ -811,7 +807,7 @@ namespace HybrisConnect.Component
                   || response.StatusCode == HttpStatusCode.ServiceUnavailable)
                 {
 
-                    LogHelper.WriteDebugLog("Service Status:" + response.StatusCode + "  ,Reason Phrase:" + response.ErrorMessage + " ,Content:" + response.Content.ToString().Replace("{", "").Replace("}", "") + ",Token  Url:" + BaseUrl);
+                    LogHelper.WriteDebugLog("Service Status:" + response.StatusCode + "  ,Reason Phrase:" + response.ErrorMessage + " ,Content:" + response.Content.Replace("{", "").Replace("}", "") + ",Token  Url:" + BaseUrl);
                     throw new HybrisException
                     {
                         ErrorCode = 500,
@@ -826,7 +822,7 @@ namespace HybrisConnect.Component
                     if (response.ErrorException != null && response.ErrorException.InnerException != null)
                     { msg = "Method Name : resetToken(), " + response.ErrorException.InnerException.ToString(); }
                     else
-                    { msg = "Method Name : resetToken(), " + Convert.ToString(response.ErrorMessage); }
+                    { msg = "Method Name : resetToken(), " + response.ErrorMessage; }
                     LogHelper.WriteDebugLog("Service Status:" + response.StatusCode + "  Error Message" + response.ErrorMessage + "  Content:" + msg + "Token  Url:" + BaseUrl);
                     // Reported as 401 with RestSharp's error message; the helper that called the
                     // reset lets this exception through unchanged.
